@@ -13,6 +13,8 @@ namespace United.DM.SDM.CbiPlatform
 
 	using Caliburn.Micro;
 	using log4net;
+	using ILog = log4net.ILog;
+	using LogManager = log4net.LogManager;
 	using United.DM.Framework;
 	using United.DM.Framework.Contract;
 	using United.DM.Model;

@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using United.DM.SDM.CbiPlatform;
 using log4net;
+using ILog = log4net.ILog;
+using LogManager = log4net.LogManager;
 using System.Xml.Linq;
 using United.DM.Framework.Util;
 using United.DM.SDM.CbiPlatform.Util;
