@@ -174,11 +174,9 @@ namespace United.DM.SDM.CbiPlatform
                             {
                                 LoopCodeAlarmInfo loopAlarm = new LoopCodeAlarmInfo();
                                 // The loop id is rebuilt from the low 16 bits and the fault type
-                                // from bits 16..23. GetLoopCodeAlarmId shifts the fault type by 32
-                                // bits, so only the loop id read back here matches what that
-                                // method writes.
+                                // from bits 32..39, where GetLoopCodeAlarmId writes them.
                                 loopAlarm.loopCodeAlarmStruct.FaultLoopID = (UInt16)(alarmId & 0xFFFF);
-                                loopAlarm.loopCodeAlarmStruct.FaultType = (byte)((alarmId & 0xFF0000) >> 16);
+                                loopAlarm.loopCodeAlarmStruct.FaultType = (byte)((alarmId >> 32) & 0xFF);
                                 loopAlarm.LastReceiveTime = DateTime.Now;
                                 // Restored alarms start active with receive time now, so they are
                                 // cleared by the 5-second timeout on a full-data end frame unless
@@ -602,6 +600,7 @@ namespace United.DM.SDM.CbiPlatform
 			var startIndex = 0;
             MsgCbiAllDataHeader allDataHeader;
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out allDataHeader, SerializerEndian.Big);
+			KeepLastSyncDetectVars((int)allDataHeader.CycleNumber);
 			CurrentCycle = (int)allDataHeader.CycleNumber;
 			logger.DebugFormat("Receive {0} all data, cycle {1} data {2}", Id, CurrentCycle, string.Join(" ", data.Select(v=> v.ToString("X2"))));
 
@@ -644,12 +643,6 @@ namespace United.DM.SDM.CbiPlatform
 						if (DicCurrentSyncDetectVars.ContainsKey(var.Id))
 						{
 							DicCurrentSyncDetectVars[var.Id] = var.Value;
-							if (var.IsChanged)
-							{
-								// On a change the previous value is the inverse of the current
-								// one, since the values are single bits.
-								DicLastSyncDetectVars[var.Id] = !var.Value;
-							}
 						}
 						if (DicCurrentVIVars.ContainsKey(var.Id))
 						{
@@ -780,6 +773,7 @@ namespace United.DM.SDM.CbiPlatform
 			var startIndex = 0;
             MsgCbiVarDataHeader varDataHeader;
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out varDataHeader, SerializerEndian.Big);
+			KeepLastSyncDetectVars((int)varDataHeader.CycleNumber);
 			CurrentCycle = (int)varDataHeader.CycleNumber;
 			logger.DebugFormat("Receive {0} var data, cycle {1}", Id, CurrentCycle);
 			changedVarCount = 0;
@@ -815,10 +809,6 @@ namespace United.DM.SDM.CbiPlatform
 						if (DicCurrentSyncDetectVars.ContainsKey(var.Id))
 						{
 							DicCurrentSyncDetectVars[var.Id] = var.Value;
-							if (var.IsChanged)
-							{
-								DicLastSyncDetectVars[var.Id] = !var.Value;
-							}
 						}
 						if (DicCurrentVIVars.ContainsKey(var.Id))
 						{
@@ -885,6 +875,21 @@ namespace United.DM.SDM.CbiPlatform
 				}
 			}
 		}
+        /// <summary>
+        /// On a new cycle the sync-detect values of the cycle before become the last ones, also
+        /// for the variables that this cycle does not change.
+        /// </summary>
+        private void KeepLastSyncDetectVars(int cycle)
+        {
+            if (cycle != CurrentCycle)
+            {
+                foreach (var key in DicCurrentSyncDetectVars.Keys.ToList())
+                {
+                    DicLastSyncDetectVars[key] = DicCurrentSyncDetectVars[key];
+                }
+            }
+        }
+
         /// <summary>
         /// Each entry is a 16-bit loop id in machine byte order, read via Marshal, followed by one
         /// fault-type byte. The big-endian header comes first.
@@ -1417,6 +1422,32 @@ namespace United.DM.SDM.CbiPlatform
 		/// </summary>
 		private void HandleReceiveErrorDataMessage(byte[] data)
 		{
+			// 4-byte entries: cage address; kind (0 the cage, 1 an input bit, 2 an output bit); bit
+			// index, ignored for the cage; flag. An entry that names no configured fault is skipped.
+			for (int i = 0; i + 4 <= data.Length; i += 4)
+			{
+				IError error = null;
+				if (data[i + 1] == 0)
+				{
+					error = GetCageError(data[i]);
+				}
+				else if (data[i + 1] == 1)
+				{
+					error = GetInputBitError(data[i], data[i + 2]);
+				}
+				else if (data[i + 1] == 2)
+				{
+					error = GetOutputBitError(data[i], data[i + 2]);
+				}
+				if (error != null)
+				{
+					error.IsError = data[i + 3] != 0;
+				}
+			}
+			if (CbiErrorInfoCompleted != null)
+			{
+				CbiErrorInfoCompleted();
+			}
 		}
 
 		/// <summary>
@@ -1773,6 +1804,7 @@ namespace United.DM.SDM.CbiPlatform
 			CurrentCycle = (int)allDataHeader.CycleNumber;
 			logger.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
 
+			var timeLineWritten = false;
 			for (var index = allDataHeader.StartBitIndex; index <= allDataHeader.EndBitIndex; index++)
 			{
 				var var = this.GetVar(index);
@@ -1784,18 +1816,15 @@ namespace United.DM.SDM.CbiPlatform
 					{
 						if (var.IsChanged)
 						{
-							// The timestamp line is written only when the changed bit is the first
-							// in the frame, so changes further in append without a header line.
-							if (index == allDataHeader.StartBitIndex)
+							// The timestamp line is written once per frame, before its first
+							// changed bit.
+							if (!timeLineWritten)
 							{
-								// Number shown is the bit index plus 1, not a running count.
 								LogDownloadCbiVarStr += string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}  [{1}]  更新：\r\n", changeTime, allDataHeader.CycleNumber);
-								LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", index + 1, var.Id, DicBitValue[var.Value]);
+								timeLineWritten = true;
 							}
-							else
-							{
-								LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", index + 1, var.Id, DicBitValue[var.Value]);
-							}
+							// Number shown is the bit index plus 1, not a running count.
+							LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", index + 1, var.Id, DicBitValue[var.Value]);
 						}
 					}
 				}
@@ -1826,6 +1855,7 @@ namespace United.DM.SDM.CbiPlatform
 			CurrentCycle = (int)varDataHeader.CycleNumber;
 			logger.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
 
+			var timeLineWritten = false;
 			for (int index = 0; index < varDataHeader.VarNum; ++index)
 			{
 				int v = ReadUint16(data, startIndex + index * 2);
@@ -1841,17 +1871,14 @@ namespace United.DM.SDM.CbiPlatform
 					{
 						if (var.IsChanged)
 						{
-							// The time header is added only when the first entry of the frame
-							// changed.
-							if (index == 0)
+							// The time header is added once per frame, before its first changed
+							// entry; the number shown is the variable's, as in full data.
+							if (!timeLineWritten)
 							{
 								LogDownloadCbiVarStr += string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}  [{1}]  更新：\r\n", changeTime, varDataHeader.CycleNumber);
-								LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", index + 1, var.Id, DicBitValue[var.Value]);
+								timeLineWritten = true;
 							}
-							else
-							{
-								LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", index + 1, var.Id, DicBitValue[var.Value]);
-							}
+							LogDownloadCbiVarStr += string.Format("{0}. {1}={2}\r\n", varIndex + 1, var.Id, DicBitValue[var.Value]);
 						}
 					}
 				}

@@ -170,6 +170,9 @@ namespace United.DM.SDM.CbiPlatform
                     // Only A's event is subscribed. The handler itself reads both A and B, so it
                     // is attached only when both exist.
                     Cbi_IOA.CbiAlarm_VIO += AlarmCbiSyncVars;
+                    // Loop-code packets are decoded only for live data.
+                    Cbi_IOA.OnLoopCodeAlarmHandle_CSM += OnLoopCodeAlarmStatusChange;
+                    Cbi_IOB.OnLoopCodeAlarmHandle_CSM += OnLoopCodeAlarmStatusChange;
                 }
                 else
                 {

@@ -65,10 +65,10 @@ namespace United.DM.SDM.CbiPlatform
                 // again leaves IsChanged as it was, so no redraw is triggered.
                 if (value != this.value)
                 {
-                    // This setter raises no PropertyChanged, so LogicTreeNode instances subscribed
-                    // to this variable are not notified by it.
                     this.value = value;
                     IsChanged = true;
+                    // LogicTreeNode instances subscribed to this variable rename themselves on it.
+                    NotifyOfPropertyChange(() => Value);
                 }
             }
         }
@@ -124,16 +124,16 @@ namespace United.DM.SDM.CbiPlatform
                 List<ICbiVar> paraList = ParamVars.OrderByDescending(u => u.Id.Count()).ToList();
                 foreach (ICbiVar paramVar in paraList)
                 {
-                    // The first pass swaps each Id for a "#n" placeholder, so the "Id(0/1)" text
+                    // The first pass swaps each Id for a "#n#" placeholder, so the "Id(0/1)" text
                     // inserted in the second pass is never searched again for other Ids.
-                    expressionStr = expressionStr.Replace(paramVar.Id, string.Format("#{0}", paraList.IndexOf(paramVar)));
+                    expressionStr = expressionStr.Replace(paramVar.Id, string.Format("#{0}#", paraList.IndexOf(paramVar)));
                 }
 
                 foreach (ICbiVar paramVar in paraList)
                 {
-                    // Example: "A+B" with A=1, B=0 becomes "A(1)+B(0)". Placeholders "#1" and
-                    // "#10" can overlap once there are more than ten parameters.
-                    expressionStr = expressionStr.Replace(string.Format("#{0}", paraList.IndexOf(paramVar)), string.Format("{0}({1})", paramVar.Id, paramVar.Value ? 1 : 0));
+                    // Example: "A+B" with A=1, B=0 becomes "A(1)+B(0)". The closing "#" keeps
+                    // "#1#" from matching inside "#10#".
+                    expressionStr = expressionStr.Replace(string.Format("#{0}#", paraList.IndexOf(paramVar)), string.Format("{0}({1})", paramVar.Id, paramVar.Value ? 1 : 0));
                 }
                 return expressionStr;
             }
