@@ -93,7 +93,7 @@ namespace CbiHost
                             Text = string.Join(" ", parts.Skip(5)), ServerTime = DateTime.Now };
                         if (!Function.Filter(message))
                         {
-                            Console.WriteLine("rejected: {0} {1}", parts[0], line.Trim());
+                            Console.WriteLine("rejected: {0}", line.Trim());
                         }
                         else if (parts[0] == "realtime")
                         {
