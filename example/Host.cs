@@ -8,7 +8,7 @@ using Caliburn.Micro;
 using United.DM.Contract;
 using United.DM.Framework;
 using United.DM.Framework.Contract;
-using United.DM.Host;
+using United.DM.Services;
 using United.DM.SDM.CbiPlatform;
 
 namespace CbiHost

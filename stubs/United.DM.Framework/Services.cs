@@ -9,7 +9,7 @@ using United.DM.Framework;
 using United.DM.Framework.Contract;
 using United.DM.Model;
 
-namespace United.DM.Host
+namespace United.DM.Services
 {
     /// <summary>A packet as the host hands it on.</summary>
     public class Message : IMessage
