@@ -50,9 +50,9 @@ namespace United.DM.SDM.CbiPlatform.Tests
             var host = Start();
             var texts = new List<string>();
             host.Get<ICbiManager>().OnRefreshLogDownloadVar += (key, text) => texts.Add(key + ":" + text);
-            host.Run(new[] { "log CBIA-1 " + Hex(Full(1, new[] { "SRA" })) });
-            host.Run(new[] { "log CBIA-1 " + Hex(Full(2, new[] { "SRA", "HMIA", "L2" })) });
-            host.Run(new[] { "log CBIA-1 " + Hex(Change(3, ("SRA", 1), ("L1", 1))) });
+            host.Send("log CBIA-1", Full(1, new[] { "SRA" }));
+            host.Send("log CBIA-1", Full(2, new[] { "SRA", "HMIA", "L2" }));
+            host.Send("log CBIA-1", Change(3, ("SRA", 1), ("L1", 1)));
             Assert.Equal(3, texts.Count);
             Assert.Matches(@"^CBIA:\S+ \S+  \[2\]  更新：\r\n6\. HMIA=1\r\n16\. L2=1\r\n$", texts[1]);
             Assert.Matches(@"^CBIA:\S+ \S+  \[3\]  更新：\r\n15\. L1=1\r\n$", texts[2]);
@@ -80,11 +80,6 @@ namespace United.DM.SDM.CbiPlatform.Tests
             Assert.Equal(12, cbi.GetError("0x04_O0").Index);
             Assert.Null(cbi.GetCageError(9));
             Assert.Null(cbi.GetInputBitError(2, 4));
-        }
-
-        private static string Hex(byte[] packet)
-        {
-            return string.Concat(packet.Select(b => b.ToString("X2")));
         }
     }
 }
