@@ -57,6 +57,12 @@ namespace CbiHost
                     Console.WriteLine("loop code: loop {0} fault type {1} active={2}", alarm.Key.loopCodeAlarmStruct.FaultLoopID, alarm.Key.loopCodeAlarmStruct.FaultType, alarm.Value);
                 }
             };
+            // As the real host, wait for the plug-in's start worker before handing it packets; a
+            // start that failed stays false, so give up after a few seconds.
+            for (var waited = 0; !Platform.CbiPlatformInitSuccess && waited < 5000; waited += 50)
+            {
+                Thread.Sleep(50);
+            }
         }
 
         private void Add<T>()

@@ -23,9 +23,7 @@ namespace United.DM.SDM.CbiPlatform.Tests
 
         public static Host Start()
         {
-            var host = new Host();
-            Assert(WaitUntil(() => host.Platform.CbiPlatformInitSuccess), "plug-in started");
-            return host;
+            return new Host();
         }
 
         public static void Send(this Host host, string command, byte[] packet, string text = "")
@@ -54,14 +52,6 @@ namespace United.DM.SDM.CbiPlatform.Tests
                 Thread.Sleep(20);
             }
             return condition();
-        }
-
-        private static void Assert(bool condition, string what)
-        {
-            if (!condition)
-            {
-                throw new TimeoutException(what);
-            }
         }
 
         /// <summary>Full data (0x51) of all variables, the named ones 1.</summary>

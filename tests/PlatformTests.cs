@@ -20,7 +20,8 @@ namespace United.DM.SDM.CbiPlatform.Tests
             var platform = host.Platform;
             Assert.Equal("2.3.3.1_0", platform.CbiSoftwareVersion);
             Assert.Equal(0x23030100u, platform.SwVersion);
-            Assert.True(WaitUntil(() => platform.CbiDataVersion == "D1.0.3"));
+            Assert.True(platform.CbiPlatformInitSuccess);
+            Assert.Equal("D1.0.3", platform.CbiDataVersion);
             var x2 = platform.CBIIOAlarmConfig["X2_SW_VI"];
             Assert.Equal(new uint[] { 4, 2, 1, 2 }, new[] { x2.CageAddress, x2.BoardNum, x2.BitId, x2.Index });
             Assert.Equal(3, platform.CBIIOAlarmConfig.Count);
@@ -76,7 +77,6 @@ namespace United.DM.SDM.CbiPlatform.Tests
         public void PacketTextChecksDataAndSoftwareVersions()
         {
             var host = Start();
-            WaitUntil(() => host.Platform.CbiDataVersion != null);
             Func<string, ulong, AlarmStatus> last = (text, id) =>
             {
                 host.Send("realtime CBIA-1 2 1", Full(1, new string[0]), text);
