@@ -814,9 +814,9 @@ namespace United.DM.SDM.CbiPlatform
 						{
 							DicCurrentVIVars[var.Id] = var.Value;
 						}
-						ProcessCbiVariable(var);
 						if (isRealtime)
 						{
+							ProcessCbiVariable(var);
 							bool lockTaken = false;
 							try
 							{

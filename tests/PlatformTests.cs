@@ -102,6 +102,13 @@ namespace United.DM.SDM.CbiPlatform.Tests
             host.Send("timeline CBIA-1 2 1", Full(1, new[] { "L2" }));
             Assert.True(cbi.GetVar("L2").Value);
             Assert.False(host.Platform.GetRealtimeCbiById("CBIA").GetVar("L2").Value);
+            // Replayed change data raises no switch-over and hands on no live variables.
+            host.Send("timeline CBIA-1 2 1", Full(2, new[] { "SRA_VOI" }));
+            host.Send("timeline CBIA-1 2 1", Change(3, ("HMIA", 1)));
+            host.Send("timeline CBIA-1 2 1", Change(4, ("HMIA", 0)));
+            System.Threading.Thread.Sleep(300);
+            Assert.DoesNotContain(host.Alarms(), a => a.AlarmLevel == AlarmLevel.Info);
+            Assert.Empty(host.Get<ICbiManager>().RealtimeCbiVar);
         }
 
         [Fact]
