@@ -1279,7 +1279,7 @@ namespace United.DM.SDM.CbiPlatform
 							};
 							// Each switchover is published as an info alarm that is activated and
 							// immediately cleared, giving a logged event with no standing alarm.
-							hmiMainAlarmQueue.Enqueue(HmiAlarmActive);
+							lock (hmiMainAlarmQueue) hmiMainAlarmQueue.Enqueue(HmiAlarmActive);
 
 							Model.Alarm HmiAlarmClear = new Model.Alarm
 							{
@@ -1290,7 +1290,7 @@ namespace United.DM.SDM.CbiPlatform
 								ActiveTime = DateTime.Now,
 								Description = FormatString
 							};
-							hmiMainAlarmQueue.Enqueue(HmiAlarmClear);
+							lock (hmiMainAlarmQueue) hmiMainAlarmQueue.Enqueue(HmiAlarmClear);
 
 
 							DicHmiStatus[HmiName] = var.Value;
@@ -1306,7 +1306,7 @@ namespace United.DM.SDM.CbiPlatform
 
 		/// <summary>
 		/// Drains the HMI alarm queue on a background thread, polling every 100 ms when empty. The
-		/// queue is taken here without a lock.
+		/// queue is taken under its own lock, as the decoding thread fills it.
 		/// </summary>
 		private void ProcessAlarm()
 		{
@@ -1314,7 +1314,8 @@ namespace United.DM.SDM.CbiPlatform
 			{
 				if (hmiMainAlarmQueue.Count > 0)
 				{
-					var alarm = hmiMainAlarmQueue.Dequeue();
+					Model.Alarm alarm;
+					lock (hmiMainAlarmQueue) alarm = hmiMainAlarmQueue.Dequeue();
 					if (alarm != null)
 					{
 						alarmPlatform.OnPublishAlarm(alarm);
