@@ -667,7 +667,7 @@ namespace United.DM.SDM.CbiPlatform
 
 									if (var.IsChanged)
 									{
-										cbiVarQueue.Enqueue(var);
+										cbiVarQueue.Enqueue(new CbiVar(var.Id, var.CbiId, var.Type) { Value = var.Value });
 									}
 								}
 							}
@@ -829,8 +829,9 @@ namespace United.DM.SDM.CbiPlatform
 									}
 
 									// Change messages queue every decoded variable, while full
-									// data queues only changed ones.
-									cbiVarQueue.Enqueue(var);
+									// data queues only changed ones. Each entry is a copy that
+									// keeps the value of its frame for the writer thread.
+									cbiVarQueue.Enqueue(new CbiVar(var.Id, var.CbiId, var.Type) { Value = var.Value });
 								}
 							}
 							catch (Exception ex)
