@@ -826,6 +826,8 @@ namespace United.DM.SDM.CbiPlatform
         //检测Cbi同步性
         private void DetectCbiSyncVars()
         {
+            // A and B are compared only when the timeline manager gave both.
+            if (_cbiA == null || _cbiB == null) return;
             var CurrACbiData = _cbiA.DicCurrentSyncDetectVars.Values.ToArray();
             var LastACbiData = _cbiA.DicLastSyncDetectVars.Values.ToArray();
             var CurrBCbiData = _cbiB.DicCurrentSyncDetectVars.Values.ToArray();
