@@ -66,8 +66,6 @@ namespace United.DM.SDM.CbiPlatform
 		private Dictionary<LoopCodeAlarmInfo, Boolean> DicLoopCodeAlarmInfos = new Dictionary<LoopCodeAlarmInfo, Boolean>();
 
 		public Action<string, string> TransDataToLogDownload { get; set; }
-		private readonly ILog logger = LogManager.GetLogger("Cbi");
-
 		private readonly ILog log = LogManager.GetLogger("Cbi");
 
 
@@ -216,7 +214,7 @@ namespace United.DM.SDM.CbiPlatform
 			}
 			catch (Exception ey)
 			{
-				logger.ErrorFormat("Read CBIVariable.xml Happen Error: {0}\r\n{1}", ey.Message, ey.StackTrace);
+				log.ErrorFormat("Read CBIVariable.xml Happen Error: {0}\r\n{1}", ey.Message, ey.StackTrace);
 			}
 
 			// Both worker threads loop forever and are background threads, so they end with the
@@ -602,7 +600,7 @@ namespace United.DM.SDM.CbiPlatform
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out allDataHeader, SerializerEndian.Big);
 			KeepLastSyncDetectVars((int)allDataHeader.CycleNumber);
 			CurrentCycle = (int)allDataHeader.CycleNumber;
-			logger.DebugFormat("Receive {0} all data, cycle {1} data {2}", Id, CurrentCycle, string.Join(" ", data.Select(v=> v.ToString("X2"))));
+			log.DebugFormat("Receive {0} all data, cycle {1} data {2}", Id, CurrentCycle, string.Join(" ", data.Select(v=> v.ToString("X2"))));
 
 			changedVarCount = 0;
 			for (var index = allDataHeader.StartBitIndex; index <= allDataHeader.EndBitIndex; index++)
@@ -662,7 +660,7 @@ namespace United.DM.SDM.CbiPlatform
 									if (cbiVarQueue.Count > 100000)
 									{
 										cbiVarQueue.Clear();
-										logger.Error("Too Many var in cbiVarQueue");
+										log.Error("Too Many var in cbiVarQueue");
 									}
 
 									if (var.IsChanged)
@@ -673,7 +671,7 @@ namespace United.DM.SDM.CbiPlatform
 							}
 							catch (Exception ex)
 							{
-								logger.ErrorFormat("{0}, \r\n{1}", ex.Message, ex.StackTrace);
+								log.ErrorFormat("{0}, \r\n{1}", ex.Message, ex.StackTrace);
 							}
 							finally
 							{
@@ -775,7 +773,7 @@ namespace United.DM.SDM.CbiPlatform
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out varDataHeader, SerializerEndian.Big);
 			KeepLastSyncDetectVars((int)varDataHeader.CycleNumber);
 			CurrentCycle = (int)varDataHeader.CycleNumber;
-			logger.DebugFormat("Receive {0} var data, cycle {1}", Id, CurrentCycle);
+			log.DebugFormat("Receive {0} var data, cycle {1}", Id, CurrentCycle);
 			changedVarCount = 0;
 			for (int index = 0; index < varDataHeader.VarNum; ++index)
 			{
@@ -825,7 +823,7 @@ namespace United.DM.SDM.CbiPlatform
 									if (cbiVarQueue.Count > 100000)
 									{
 										cbiVarQueue.Clear();
-										logger.Error("Too Many var in cbiVarQueue");
+										log.Error("Too Many var in cbiVarQueue");
 									}
 
 									// Change messages queue every decoded variable, while full
@@ -836,7 +834,7 @@ namespace United.DM.SDM.CbiPlatform
 							}
 							catch (Exception ex)
 							{
-								logger.ErrorFormat("{0}, \r\n{1}", ex.Message, ex.StackTrace);
+								log.ErrorFormat("{0}, \r\n{1}", ex.Message, ex.StackTrace);
 							}
 							finally
 							{
@@ -1234,7 +1232,7 @@ namespace United.DM.SDM.CbiPlatform
 					realtimecbivar.IsChanged = true;
 					if (DicRealtimeCbiVar.ContainsKey(var))
 					{
-						logger.ErrorFormat("Duplicated Cbi Var: CbiId = {0}, Var = {1}", var.CbiId, var.Id);
+						log.ErrorFormat("Duplicated Cbi Var: CbiId = {0}, Var = {1}", var.CbiId, var.Id);
 					}
 					else
 					{
@@ -1323,7 +1321,7 @@ namespace United.DM.SDM.CbiPlatform
 					}
 					else
 					{
-						logger.Debug("hmiMainAlarm is null");
+						log.Debug("hmiMainAlarm is null");
 					}
 				}
 				else
@@ -1646,7 +1644,7 @@ namespace United.DM.SDM.CbiPlatform
 						MsgCbiAllDataHeader allDataHeader;
 						startIndex += RawSerializer.RawDeserialize(variableData, startIndex, out allDataHeader, SerializerEndian.Big);
 						CurrentCycle = (int)allDataHeader.CycleNumber;
-						logger.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
+						log.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
 
 						for (var index = allDataHeader.StartBitIndex; index <= allDataHeader.EndBitIndex; index++)
 						{
@@ -1664,7 +1662,7 @@ namespace United.DM.SDM.CbiPlatform
 						MsgCbiVarDataHeader varDataHeader;
 						startIndex += RawSerializer.RawDeserialize(variableData, startIndex, out varDataHeader, SerializerEndian.Big);
 						CurrentCycle = (int)varDataHeader.CycleNumber;
-						logger.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
+						log.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
 
 						for (int index = 0; index < varDataHeader.VarNum; ++index)
 						{
@@ -1702,7 +1700,7 @@ namespace United.DM.SDM.CbiPlatform
                         MsgCbiAllDataHeader allDataHeader;
                         startIndex += RawSerializer.RawDeserialize(variableData, startIndex, out allDataHeader, SerializerEndian.Big);
                         CurrentCycle = (int)allDataHeader.CycleNumber;
-                        logger.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
+                        log.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
 
                         for (var index = allDataHeader.StartBitIndex; index <= allDataHeader.EndBitIndex; index++)
                         {
@@ -1720,7 +1718,7 @@ namespace United.DM.SDM.CbiPlatform
                         MsgCbiVarDataHeader varDataHeader;
                         startIndex += RawSerializer.RawDeserialize(variableData, startIndex, out varDataHeader, SerializerEndian.Big);
                         CurrentCycle = (int)varDataHeader.CycleNumber;
-                        logger.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
+                        log.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
 
                         for (int index = 0; index < varDataHeader.VarNum; ++index)
                         {
@@ -1804,7 +1802,7 @@ namespace United.DM.SDM.CbiPlatform
             MsgCbiAllDataHeader allDataHeader;
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out allDataHeader, SerializerEndian.Big);
 			CurrentCycle = (int)allDataHeader.CycleNumber;
-			logger.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
+			log.DebugFormat("Receive {0} Full data, Cycle {1} (0x{1:X})", Id, CurrentCycle);
 
 			var timeLineWritten = false;
 			for (var index = allDataHeader.StartBitIndex; index <= allDataHeader.EndBitIndex; index++)
@@ -1855,7 +1853,7 @@ namespace United.DM.SDM.CbiPlatform
             MsgCbiVarDataHeader varDataHeader;
             startIndex += RawSerializer.RawDeserialize(data, startIndex, out varDataHeader, SerializerEndian.Big);
 			CurrentCycle = (int)varDataHeader.CycleNumber;
-			logger.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
+			log.DebugFormat("Receive {0} change data, cycle {1}", Id, CurrentCycle);
 
 			var timeLineWritten = false;
 			for (int index = 0; index < varDataHeader.VarNum; ++index)
