@@ -1208,9 +1208,6 @@ namespace United.DM.SDM.CbiPlatform
 
 		private void ProcessCbiVariable(ICbiVar var)
 		{
-			CbiVarStruct cbiVarStruct = new CbiVarStruct();
-			cbiVarStruct.VarName = var.Id;
-			cbiVarStruct.SubSystem = var.CbiId;
 			if (DicRealtimeCbiVarStartTime.ContainsKey(var))
 			{
 				// The first call only stamps the start time; change records begin from the second
@@ -1262,8 +1259,7 @@ namespace United.DM.SDM.CbiPlatform
 						{
 							var OldValue = DicHmiStatus[HmiName];
 							var NewValue = !OldValue;
-							ulong HmiAlarmId = 0;
-							HmiAlarmId = GetHmiAlarmId(HmiName, var.CbiId, OldValue);
+							ulong HmiAlarmId = GetHmiAlarmId(HmiName, var.CbiId, OldValue);
 
 							var FormatString = string.Format("({0}|{1}|{2}|({3})|({4}))", "CBIRK_HMIHostAndBackupFormat",
 														var.CbiId, HmiName, DicHmiStatusParas[OldValue], DicHmiStatusParas[NewValue]);
@@ -1455,9 +1451,7 @@ namespace United.DM.SDM.CbiPlatform
 		/// </summary>
 		private ushort ReadUint16(byte[] value, int startIndex)
 		{
-			ushort ret = 0;
-
-			ret = value[startIndex];
+			ushort ret = value[startIndex];
 			ret <<= 8;
 			ret |= value[startIndex + 1];
 
@@ -1548,18 +1542,16 @@ namespace United.DM.SDM.CbiPlatform
 
 				foreach (var inputBitError in cage.InputBitErrorCollection)
 				{
-					var error = inputBitError as BitError;
-					if (error.Index == index)
+					if (inputBitError.Index == index)
 					{
-						return error;
+						return inputBitError;
 					}
 				}
 				foreach (var outputBitError in cage.OutputBitErrorCollection)
 				{
-					var error = outputBitError as BitError;
-					if (error.Index == index)
+					if (outputBitError.Index == index)
 					{
-						return error;
+						return outputBitError;
 					}
 				}
 			}
@@ -1577,18 +1569,16 @@ namespace United.DM.SDM.CbiPlatform
 				}
 				foreach (var inputBitError in cage.InputBitErrorCollection)
 				{
-					var error = inputBitError as BitError;
-					if (error.Id == id)
+					if (inputBitError.Id == id)
 					{
-						return error;
+						return inputBitError;
 					}
 				}
 				foreach (var outputBitError in cage.OutputBitErrorCollection)
 				{
-					var error = outputBitError as BitError;
-					if (error.Id == id)
+					if (outputBitError.Id == id)
 					{
-						return error;
+						return outputBitError;
 					}
 				}
 			}
@@ -1607,13 +1597,11 @@ namespace United.DM.SDM.CbiPlatform
 				sortedList[cage.Index] = cage;
 				foreach (var inputBitError in cage.InputBitErrorCollection)
 				{
-					var bitError = inputBitError as BitError;
-					sortedList[bitError.Index] = inputBitError;
+					sortedList[inputBitError.Index] = inputBitError;
 				}
 				foreach (var outputBitError in cage.OutputBitErrorCollection)
 				{
-					var bitError = outputBitError as BitError;
-					sortedList[bitError.Index] = outputBitError;
+					sortedList[outputBitError.Index] = outputBitError;
 				}
 			}
 
@@ -1898,12 +1886,6 @@ namespace United.DM.SDM.CbiPlatform
 					}
 				}
 			}
-		}
-
-		private struct CbiVarStruct
-		{
-			public string VarName;
-			public string SubSystem;
 		}
 	}
 }
