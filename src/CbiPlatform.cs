@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 using System.Linq;
-using United.DM.SDM.CbiPlatform;
 using log4net;
 using ILog = log4net.ILog;
 using LogManager = log4net.LogManager;
@@ -311,25 +310,24 @@ namespace United.DM.SDM.CbiPlatform
             try
             {
                 UInt32 Major = 0;
-                UInt32 Minor = 0; ;
-                UInt32 Revise = 0; ;
-                UInt32 Debug = 0; ;
-                UInt32 CrcCheck = 0; ;
+                UInt32 Minor = 0;
+                UInt32 Revise = 0;
+                UInt32 Debug = 0;
+                UInt32 CrcCheck = 0;
                 List<string> versionList = CbiSoftwareVersion.Split('_').ToList();
                 if (versionList.Count == 2)
                 {
                     //获取crc校验
                     CrcCheck = Convert.ToUInt32(versionList.LastOrDefault());
-                    //获取主次修调
-                    List<string> FindVersionList = versionList.FirstOrDefault().Split('.').ToList();
                 }
-                List<string> FindVersionList2 = versionList.FirstOrDefault().Split('.').ToList();
-                if (FindVersionList2.Count == 4)
+                //获取主次修调
+                List<string> FindVersionList = versionList.FirstOrDefault().Split('.').ToList();
+                if (FindVersionList.Count == 4)
                 {
-                    Major = Convert.ToUInt32(FindVersionList2.ElementAt(0));
-                    Minor = Convert.ToUInt32(FindVersionList2.ElementAt(1));
-                    Revise = Convert.ToUInt32(FindVersionList2.ElementAt(2));
-                    Debug = Convert.ToUInt32(FindVersionList2.ElementAt(3));
+                    Major = Convert.ToUInt32(FindVersionList.ElementAt(0));
+                    Minor = Convert.ToUInt32(FindVersionList.ElementAt(1));
+                    Revise = Convert.ToUInt32(FindVersionList.ElementAt(2));
+                    Debug = Convert.ToUInt32(FindVersionList.ElementAt(3));
                 }
                 SwVersion = (Major << 28) + (Minor << 24) + (Revise << 16) + (Debug << 8) + CrcCheck;
             }
@@ -575,9 +573,7 @@ namespace United.DM.SDM.CbiPlatform
         //根据不同的信息ID构造不同的ALARMID
         private UInt64 CbiSyncVarsAlarmId(uint bitIndex, uint BoardNum, uint cageAddr, uint Index)
         {
-            ulong _ret = 0;
-            _ret = ((UInt64)bitIndex << 59) + (UInt64)0x0FFC000000000000 + ((UInt64)BoardNum << 42) + ((UInt64)cageAddr << 34) + ((UInt64)0x2 << 32) + ((UInt64)Index << 8) + (UInt64)0x40;
-            return _ret;
+            return ((UInt64)bitIndex << 59) + (UInt64)0x0FFC000000000000 + ((UInt64)BoardNum << 42) + ((UInt64)cageAddr << 34) + ((UInt64)0x2 << 32) + ((UInt64)Index << 8) + (UInt64)0x40;
         }
 
         /// <summary>
