@@ -94,11 +94,11 @@ namespace United.DM.SDM.CbiPlatform
                 InitResources();
                 timeLine = IoC.Get<ITimeline>();
                 string currentAssemblyDirectoryName = Path.GetDirectoryName(typeof(CbiManager).Assembly.Location);
-                string cbiAreaPath = Path.Combine(currentAssemblyDirectoryName, "Config/CBISWConfig.xml");
+                string cbiSwConfigPath = Path.Combine(currentAssemblyDirectoryName, "Config/CBISWConfig.xml");
 
                 // Throws when the file or the CBISwVersion element is missing. Control then goes
                 // to the catch below, and nothing after this point is set up.
-                XElement root = XElement.Load(cbiAreaPath);
+                XElement root = XElement.Load(cbiSwConfigPath);
                 CbiSoftwareVersion = root.Element("CBISwVersion").Value;
 
                 GetCbiSWVersion();
@@ -593,13 +593,13 @@ namespace United.DM.SDM.CbiPlatform
                     {
                         continue;
                     }
-                    UInt64 alarmIIdNum = CbiSyncVarsAlarmId(CBIIOAlarmConfig[bitName].BitId, CBIIOAlarmConfig[bitName].BoardNum, CBIIOAlarmConfig[bitName].CageAddress, CBIIOAlarmConfig[bitName].Index);
+                    UInt64 alarmIdNum = CbiSyncVarsAlarmId(CBIIOAlarmConfig[bitName].BitId, CBIIOAlarmConfig[bitName].BoardNum, CBIIOAlarmConfig[bitName].CageAddress, CBIIOAlarmConfig[bitName].Index);
                     if (Cbi_IOA.DicCurrentVIVars.ContainsKey(bitName))
                     {
                         if (Cbi_IOA.DicCurrentVIVars[bitName] != Cbi_IOB.DicCurrentVIVars[bitName] && !isActiveAlarm)
                         {
                             United.DM.Model.Alarm ioAlarm = new Model.Alarm();
-                            ioAlarm.AlarmId = alarmIIdNum;
+                            ioAlarm.AlarmId = alarmIdNum;
                             ioAlarm.AlarmStatus = AlarmStatus.ACTIVE;
                             ioAlarm.AlarmLevel = AlarmLevel.Level_3;
                             ioAlarm.AlarmType = AlarmType.AFFECT_PRODUCT_ONLY;
@@ -627,7 +627,7 @@ namespace United.DM.SDM.CbiPlatform
                         else if (Cbi_IOA.DicCurrentVIVars[bitName] == Cbi_IOB.DicCurrentVIVars[bitName])
                         {
                             United.DM.Model.Alarm ioAlarm = new Model.Alarm();
-                            ioAlarm.AlarmId = alarmIIdNum;
+                            ioAlarm.AlarmId = alarmIdNum;
                             ioAlarm.AlarmStatus = AlarmStatus.CANCELED;
                             ioAlarm.AlarmLevel = AlarmLevel.Level_3;
                             ioAlarm.AlarmType = AlarmType.AFFECT_PRODUCT_ONLY;
